@@ -107,9 +107,7 @@ namespace ZenviNo
             UI_Calibrationl.Instance.cTextBox4.TextStr=pixelW.ToString();   
             UI_Calibrationl.Instance.cTextBox3.TextStr=pixelH.ToString();   
             UI_Calibrationl.Instance.cTextBox2.TextStr=f.ToString();
-            // error is null until a calibration has run, so this throws on a tool that has never
-            // been calibrated.
-            UI_Calibrationl.Instance.cTextBox23.TextStr = error.ToString();
+            UI_Calibrationl.Instance.cTextBox23.TextStr = error?.ToString() ?? string.Empty;
             UI_Calibrationl.Instance.cTextBox24.TextStr = tolerance.ToString();
             UI_Calibrationl.Instance.cTextBox25.TextStr = alpha.ToString();
         }
