@@ -1,5 +1,5 @@
-// The start: does the platform's part and no more. A job 流程1 whose first tool reads the image
-// file given on the command line, then the Calibration tool added to it and its form opened.
+// The start, doing the platform's part: a job whose first tool reads the image file given, then the
+// Calibration tool added to it and its form opened.
 using HalconDotNet;
 using Kintai.ProductVision;
 using Kintai.VisionCore;
@@ -9,7 +9,7 @@ using ZenviNo;
 
 namespace Example
 {
-    class ImageSource : ToolBase
+    public class ImageSource : ToolBase
     {
         readonly string file;
 
@@ -34,11 +34,8 @@ namespace Example
         {
             new UI_Tool().Show();
             new UI_Out().Show();
-            var job = new Cthread("流程1");
-            var source = new ImageSource(args[0]);
-            job.Add(source);
-            source.ExeModule();
-            UI_Tool.M_instance.jobView.SelectedNode = UI_Tool.M_instance.jobView.Nodes.Add(job.jobName);
+            UI_Tool.M_instance.jobView.SelectedNode = UI_Tool.M_instance.jobView.Nodes.Add(new Cthread("流程1").jobName);
+            new ImageSource(args[0]).ExeModule();
             UI_Calibrationl.Instance.Open(new Calibration());
             Application.Run(UI_Tool.M_instance);
         }

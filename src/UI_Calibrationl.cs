@@ -19,8 +19,7 @@ namespace ZenviNo
         internal DataGridView dataGridView1 = new DataGridView { Width = 350, Height = 160, AllowUserToAddRows = false, ReadOnly = true, RowHeadersVisible = false };
         internal linkControls linkControls1 = new linkControls { Width = 250 };
         internal Label result = new Label { Width = 350 };
-        internal ProgressDialog progressDialog1 = new ProgressDialog();
-        internal ProgressDialog progressDialog2 = new ProgressDialog();
+        internal ProgressDialog progressDialog1 = new ProgressDialog(), progressDialog2 = new ProgressDialog();
         internal cTextBox cTextBox2, cTextBox3, cTextBox4, cTextBox5, cTextBox6, cTextBox7, cTextBox8, cTextBox9, cTextBox10,
             cTextBox11, cTextBox12, cTextBox13, cTextBox14, cTextBox15, cTextBox16, cTextBox17, cTextBox18, cTextBox19,
             cTextBox20, cTextBox21, cTextBox22, cTextBox23, cTextBox24, cTextBox25;
@@ -34,7 +33,6 @@ namespace ZenviNo
             Controls.Add(hWindow_Final1);
             Controls.Add(panel);
             Add("输入图像", linkControls1);
-            Add("标定板设置", null);
             cTextBox8 = Box("X方向圆点数");
             cTextBox7 = Box("Y方向圆点数");
             cTextBox6 = Box("圆点间距(mm)");
@@ -51,13 +49,9 @@ namespace ZenviNo
                 tool.Linkstring = linkControls1.Text;
                 tool.ExeModule();
             });
-            dataGridView1.Columns.Add("index", "序号");
-            dataGridView1.Columns.Add("name", "图像名称");
-            dataGridView1.Columns.Add("result", "结果");
+            foreach (var column in new[] { "序号", "图像名称", "结果" }) dataGridView1.Columns.Add(column, column);
             dataGridView1.CellClick += (s, e) => tool.ClickResultDgv(e);
-            panel.Controls.Add(dataGridView1);
-            panel.Controls.Add(result);
-            Add("标定结果", null);
+            panel.Controls.AddRange(new Control[] { dataGridView1, result });
             cTextBox15 = Box("像元宽(μm)");
             cTextBox19 = Box("像元高(μm)");
             cTextBox14 = Box("焦距(mm)");
@@ -73,14 +67,8 @@ namespace ZenviNo
             cTextBox21 = Box("Yr(°)");
             cTextBox20 = Box("Zr(°)");
             cTextBox23 = Box("标定误差");
-            FormClosing += (s, e) =>
-            {
-                e.Cancel = true;
-                Hide();
-            };
         }
 
-        //在工具上打开窗体
         public void Open(Calibration calibration)
         {
             tool = calibration;
@@ -91,8 +79,8 @@ namespace ZenviNo
 
         void Add(string caption, Control box)
         {
-            panel.Controls.Add(new Label { Text = caption, Width = box == null ? 350 : 100, TextAlign = ContentAlignment.MiddleRight });
-            if (box != null) panel.Controls.Add(box);
+            panel.Controls.Add(new Label { Text = caption, Width = 100, TextAlign = ContentAlignment.MiddleRight });
+            panel.Controls.Add(box);
         }
 
         cTextBox Box(string caption)

@@ -1,11 +1,8 @@
-// Stand-in for HWindow_Final, the HALCON image window control: shows an image scaled to fit and
-// draws contours over it, each in its colour.
+// Stand-in for HWindow_Final, HALCON's image window: an image scaled to fit, contours drawn over it.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace HalconDotNet
@@ -17,25 +14,15 @@ namespace HalconDotNet
 
         public HObject Image { get; private set; }
 
-        public HWindow_Final()
-        {
-            DoubleBuffered = true;
-            BackColor = Color.Black;
-        }
-
         public void HobjectToHimage(HObject image)
         {
-            var old = bitmap;
-            bitmap = new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb);
-            var data = bitmap.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
-            var bytes = new byte[data.Stride * image.Height];
-            for (int y = 0; y < image.Height; y++)
-                for (int x = 0; x < image.Width; x++)
-                    for (int c = 0; c < 3; c++)
-                        bytes[y * data.Stride + x * 3 + c] = (byte)Math.Max(0, Math.Min(255, image.Planes[image.Planes.Length > 2 ? 2 - c : 0][y * image.Width + x]));
-            Marshal.Copy(bytes, 0, data.Scan0, bytes.Length);
-            bitmap.UnlockBits(data);
-            old?.Dispose();
+            bitmap?.Dispose();
+            bitmap = new Bitmap(image.Width, image.Height);
+            for (int i = 0; i < image.Width * image.Height; i++)
+            {
+                var value = image.Planes.Select(plane => (int)Math.Max(0, Math.Min(255, plane[i]))).ToArray();
+                bitmap.SetPixel(i % image.Width, i / image.Width, Color.FromArgb(value[0], value[value.Length / 2], value[value.Length - 1]));
+            }
             Image = image;
             drawn.Clear();
             Refresh();
@@ -49,13 +36,11 @@ namespace HalconDotNet
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            base.OnPaint(e);
             if (bitmap == null) return;
             float scale = Math.Min((float)Width / bitmap.Width, (float)Height / bitmap.Height);
             e.Graphics.ScaleTransform(scale, scale);
-            e.Graphics.InterpolationMode = InterpolationMode.Bilinear;
             e.Graphics.DrawImage(bitmap, 0, 0, bitmap.Width, bitmap.Height);
-            // A pixel's centre lies half a pixel inside its square.
+            // To pixel centres.
             e.Graphics.TranslateTransform(0.5f, 0.5f);
             foreach (var contour in drawn)
                 using (var pen = new Pen(contour.Item2, 1.5f / scale))

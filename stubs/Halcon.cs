@@ -1,12 +1,11 @@
-// Stand-in for MVTec HALCON's HalconDotNet: a small working replacement written for this module,
-// with only the members it calls. This file: tuples, images and contours; the calibration is in
-// Calibrate.cs, the distortion correction in Distortion.cs. Image sizes come width first, as in HALCON.
+// Stand-in for MVTec HALCON's HalconDotNet, only what the module calls: tuples and images here, the
+// calibration in Calibrate.cs, distortion in Distortion.cs. Sizes come width first, as in HALCON.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Runtime.InteropServices;
+using System.Linq;
 
 namespace HalconDotNet
 {
@@ -44,7 +43,7 @@ namespace HalconDotNet
 
         public int Length => Values.Count;
         public double D => Convert.ToDouble(Values[0]);
-        public override string ToString() => Length == 1 ? Values[0].ToString() : "[" + string.Join(", ", Values) + "]";
+        public override string ToString() => string.Join(", ", Values);
     }
 
     public class HObject
@@ -56,12 +55,13 @@ namespace HalconDotNet
 
         public bool IsInitialized() => Planes != null || Contours != null;
 
-        internal void SetImage(int width, int height, string type, double[][] planes)
+        internal HObject SetImage(int width, int height, string type, double[][] planes)
         {
             Width = width;
             Height = height;
             Type = type;
             Planes = planes;
+            return this;
         }
     }
 
@@ -73,34 +73,17 @@ namespace HalconDotNet
             using (var bitmap = new Bitmap(stream))
             {
                 int w = bitmap.Width, h = bitmap.Height;
-                var data = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-                var bytes = new byte[data.Stride * h];
-                Marshal.Copy(data.Scan0, bytes, 0, bytes.Length);
-                bitmap.UnlockBits(data);
-                bool gray = (bitmap.Flags & (int)ImageFlags.ColorSpaceGray) != 0;
-                var planes = new double[gray ? 1 : 3][];
-                for (int c = 0; c < planes.Length; c++)
-                {
-                    planes[c] = new double[w * h];
-                    for (int y = 0; y < h; y++)
-                        for (int x = 0; x < w; x++)
-                            planes[c][y * w + x] = bytes[y * data.Stride + x * 3 + 2 - c];
-                }
-                SetImage(w, h, "byte", planes);
+                var colors = Enumerable.Range(0, w * h).Select(i => bitmap.GetPixel(i % w, i / w)).ToArray();
+                var channels = new Func<Color, double>[] { c => c.R, c => c.G, c => c.B };
+                int count = (bitmap.Flags & (int)ImageFlags.ColorSpaceGray) != 0 ? 1 : 3;
+                SetImage(w, h, "byte", channels.Take(count).Select(channel => colors.Select(channel).ToArray()).ToArray());
             }
         }
 
         public HTuple CountChannels() => Planes.Length;
 
-        public HImage Rgb1ToGray()
-        {
-            var gray = new double[Width * Height];
-            for (int i = 0; i < gray.Length; i++)
-                gray[i] = Math.Round(0.299 * Planes[0][i] + 0.587 * Planes[1][i] + 0.114 * Planes[2][i]);
-            var image = new HImage();
-            image.SetImage(Width, Height, Type, new[] { gray });
-            return image;
-        }
+        public HImage Rgb1ToGray() =>
+            (HImage)new HImage().SetImage(Width, Height, Type, new[] { Planes[0].Select((red, i) => Math.Round(0.299 * red + 0.587 * Planes[1][i] + 0.114 * Planes[2][i])).ToArray() });
 
         public void GetImageSize(out HTuple width, out HTuple height) => HOperatorSet.GetImageSize(this, out width, out height);
     }

@@ -1,5 +1,4 @@
-// Stand-in for Ookii.Dialogs.WinForms: the folder dialog hands on to WinForms' FolderBrowserDialog;
-// the progress dialog, like the library's, runs its work on a background thread.
+// Stand-in for Ookii.Dialogs.WinForms' folder dialog, handing on to WinForms', and progress dialog.
 using System.ComponentModel;
 using System.Threading;
 using System.Windows.Forms;
@@ -8,8 +7,7 @@ namespace Ookii.Dialogs.WinForms
 {
     public class VistaFolderBrowserDialog
     {
-        public string SelectedPath { get; set; }
-        public string Description { get; set; }
+        public string SelectedPath, Description;
 
         public DialogResult ShowDialog()
         {
@@ -22,10 +20,11 @@ namespace Ookii.Dialogs.WinForms
         }
     }
 
-    public class ProgressDialog : Component
+    public class ProgressDialog
     {
         public event DoWorkEventHandler DoWork;
 
+        // Runs the work on a background thread.
         public void Show() => ThreadPool.QueueUserWorkItem(state => DoWork?.Invoke(this, new DoWorkEventArgs(state)));
     }
 }

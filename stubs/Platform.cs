@@ -1,7 +1,7 @@
-// Stand-in for the machine-vision platform the module plugs into (Kintai.VisionCore,
-// Kintai.ProductVision): a plain stand-in with only what the module and the example call.
+// Plain stand-in for the platform the module plugs into: only what the module and the example call.
 using HalconDotNet;
 using Kintai.ProductVision;
+using Kintai.VisionCore;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -25,7 +25,6 @@ namespace Kintai.VisionCore
 
         protected ToolBase()
         {
-            // As when the platform adds a module to the job selected in the job tree.
             var node = UI_Tool.M_instance?.jobView.SelectedNode;
             if (node != null) Cthread.FindJobByName(node.Text)?.Add(this);
         }
@@ -59,7 +58,7 @@ namespace Kintai.VisionCore
             tools.Add(tool);
         }
 
-        // Each output is linked as "<tool type>.<output name>", with its data type and value.
+        // Links "<tool type>.<output name>", with type and value.
         IEnumerable<Tuple<string, string, object>> Links() =>
             tools.SelectMany(tool => tool.Outputs.Select(o => Tuple.Create(tool.GetType().Name + "." + o.Key, o.Value.Key, o.Value.Value)));
 
@@ -73,12 +72,7 @@ namespace Kintai.VisionCore
     {
         public Format Format;
 
-        public static HImageEX Instance(HObject image)
-        {
-            var result = new HImageEX();
-            result.SetImage(image.Width, image.Height, image.Type, image.Planes);
-            return result;
-        }
+        public static HImageEX Instance(HObject image) => (HImageEX)new HImageEX().SetImage(image.Width, image.Height, image.Type, image.Planes);
     }
 
     public static class Log
@@ -140,6 +134,6 @@ namespace Kintai.ProductVision
 
     public class linkControls : TextBox
     {
-        public Kintai.VisionCore.DataType DataType { get; set; } = Kintai.VisionCore.DataType.Image;
+        public DataType DataType { get; set; } = DataType.Image;
     }
 }
