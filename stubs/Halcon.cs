@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 
@@ -75,7 +74,7 @@ namespace HalconDotNet
                 int w = bitmap.Width, h = bitmap.Height;
                 var colors = Enumerable.Range(0, w * h).Select(i => bitmap.GetPixel(i % w, i / w)).ToArray();
                 var channels = new Func<Color, double>[] { c => c.R, c => c.G, c => c.B };
-                int count = (bitmap.Flags & (int)ImageFlags.ColorSpaceGray) != 0 ? 1 : 3;
+                int count = colors.All(c => c.R == c.G && c.G == c.B) ? 1 : 3;
                 SetImage(w, h, "byte", channels.Take(count).Select(channel => colors.Select(channel).ToArray()).ToArray());
             }
         }
