@@ -162,7 +162,8 @@ namespace HalconDotNet
             var model = ObjectiveFunction.NonlinearModel((p, x) => project(p), observed, observed);
             var best = new LevenbergMarquardtMinimizer(maximumIterations: 500).FindMinimum(model, Vector<double>.Build.DenseOfEnumerable(
                 new[] { c[0] / c[3], c[2] / c[3], c[1] * unit, c[4], c[5] }.Concat(keys.SelectMany(key => data.Observations[key].Pose)))).MinimizingPoint;
-            error = Math.Sqrt((project(best) - observed).DotProduct(project(best) - observed) / (observed.Count / 2));
+            var residuals = project(best) - observed;
+            error = Math.Sqrt(residuals.DotProduct(residuals) / (observed.Count / 2));
             data.Camera = new[] { best[0] * c[3], best[2] / unit, best[1] * c[3], c[3], best[3], best[4], c[6], c[7] };
             for (int n = 0; n < keys.Count; n++) data.Observations[keys[n]].Pose = best.Skip(5 + 6 * n).Take(6).ToArray();
         }
