@@ -117,6 +117,7 @@ namespace ZenviNo
             try
             {
                 object ob = new object();
+                h_image = null;
                 Cthread thread = GetJoeName();
                 if (UI_Calibrationl.Instance == null) return;
                 DataType inputType = UI_Calibrationl.Instance.linkControls1.DataType;
@@ -163,13 +164,14 @@ namespace ZenviNo
 
                 }
                 // The image size is taken from the first loaded image. An empty D_images throws
-                // here, and the outer catch only logs it.
+                // here, and the outer catch reports the failure.
                 HOperatorSet.GetImageSize(D_images[D_images.Keys.ToArray()[0]], out HTuple width, out HTuple height);
                 // 给定相机的初始内部参数
                 HTuple cameraParam = new HTuple("area_scan_division", f / 1000,
                     0, pixelW / 1000000, pixelH / 1000000, width / 2, height / 2, width, height);
 
                 HTuple calibDataID;
+                int poseIndex = -1;
                 HOperatorSet.CreateCalibData("calibration_object", 1, 1, out calibDataID);
                 HOperatorSet.SetCalibDataCamParam(calibDataID, 0, new HTuple(), cameraParam);
                 HOperatorSet.SetCalibDataCalibObject(calibDataID, 0,
@@ -190,6 +192,7 @@ namespace ZenviNo
                         // picks the grid row and the observation read back below.
                         HOperatorSet.FindCalibObject(pice.Value, calibDataID, 0, 0, Convert.ToInt16(pice.Key) - 1, hv_TmpCtrl_FindCalObjParNames, hv_TmpCtrl_FindCalObjParValues);
                         UI_Calibrationl.Instance.dataGridView1.Rows[Convert.ToInt16(pice.Key) - 1].Cells[2].Value = "  √";
+                        if (poseIndex < 0) poseIndex = Convert.ToInt16(pice.Key) - 1;
                         HTuple Rows, Columns, Index0, Index1;
                         HOperatorSet.GetCalibDataObservPoints(calibDataID, 0, 0,
                             Convert.ToInt16(pice.Key) - 1, out Rows, out Columns, out Index0, out Index1);
@@ -223,9 +226,8 @@ namespace ZenviNo
                     UI_Calibrationl.Instance.result.Text = "标定结果：标定成功";
                 }
                 HOperatorSet.GetCalibData(calibDataID, "camera", 0, "params", out camPar);
-                // The plate pose is read only for calib object index 0, which is the first loaded
-                // image.
-                HOperatorSet.GetCalibData(calibDataID, "calib_obj_pose", new int[] { 0, 0 }, "pose", out camPose);
+                // The plate pose is read for the first loaded image in which the plate was found.
+                HOperatorSet.GetCalibData(calibDataID, "calib_obj_pose", new int[] { 0, poseIndex }, "pose", out camPose);
                 HOperatorSet.ClearCalibData(calibDataID);
                 // Setting map to null makes ExeModule rebuild the distortion map from the new
                 // camPar on its next run.
@@ -276,6 +278,8 @@ namespace ZenviNo
             }
             catch (Exception ex)
             {
+                UI_Calibrationl.Instance.result.ForeColor = Color.Red;
+                UI_Calibrationl.Instance.result.Text = "标定结果：标定失败";
                 Log.SaveError(ex);
             }
 

@@ -1,6 +1,4 @@
 // Stand-in for Ookii.Dialogs.WinForms' folder dialog, handing on to WinForms', and progress dialog.
-using System.ComponentModel;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace Ookii.Dialogs.WinForms
@@ -20,11 +18,11 @@ namespace Ookii.Dialogs.WinForms
         }
     }
 
+    // Shows nothing: the module hands it no work.
     public class ProgressDialog
     {
-        public event DoWorkEventHandler DoWork;
-
-        // Runs the work on a background thread.
-        public void Show() => ThreadPool.QueueUserWorkItem(state => DoWork?.Invoke(this, new DoWorkEventArgs(state)));
+        public void Show()
+        {
+        }
     }
 }

@@ -65,7 +65,7 @@ namespace Kintai.VisionCore
         public string GetoneImage() => Links().First(link => link.Item2 == DataType.Image.ToString()).Item1;
 
         public object GeOutPutParamByName(string link, DataType dataType) =>
-            Links().FirstOrDefault(l => l.Item1 == link && l.Item2 == dataType.ToString())?.Item3;
+            Links().First(l => l.Item1 == link && l.Item2 == dataType.ToString()).Item3;
     }
 
     public class HImageEX : HImage

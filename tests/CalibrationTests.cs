@@ -41,12 +41,12 @@ namespace Tests
             return Path.Combine(folder, name);
         }
 
-        // views/ copied, the plate-less image not listed first: Calibrationtool reads the first one's pose.
+        // views/ copied, the plate-less image listed first.
         static string Views([CallerFilePath] string source = "")
         {
             var folder = Folder();
             foreach (var file in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(source), "views"))) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            for (int n = 0; Directory.GetFiles(folder)[0].Contains("none"); n++) File.Move(Directory.GetFiles(folder)[0], Path.Combine(folder, "none" + n + ".png"));
+            for (int n = 0; !Directory.GetFiles(folder)[0].Contains("none"); n++) File.Move(Directory.GetFiles(folder, "none*")[0], Path.Combine(folder, "none" + n + ".png"));
             return folder;
         }
 
