@@ -85,9 +85,9 @@ namespace ZenviNo
         {
             // The stored values are in metres. They are shown as µm for cell size (×1e6) and mm
             // for focal length (×1e3).
-            UI_Calibrationl.Instance.cTextBox15.TextStr = Math.Round((double)resultPixelW * 1000000, 4).ToString();
-            UI_Calibrationl.Instance.cTextBox19.TextStr = Math.Round((double)resultPixelH * 1000000, 5).ToString();
-            UI_Calibrationl.Instance.cTextBox14.TextStr = Math.Round((double)resultF * 1000, 5).ToString();
+            UI_Calibrationl.Instance.cTextBox15.TextStr = Math.Round(resultPixelW * 1000000, 4).ToString();
+            UI_Calibrationl.Instance.cTextBox19.TextStr = Math.Round(resultPixelH * 1000000, 5).ToString();
+            UI_Calibrationl.Instance.cTextBox14.TextStr = Math.Round(resultF * 1000, 5).ToString();
             UI_Calibrationl.Instance.cTextBox18.TextStr = resultKappa.ToString();
             UI_Calibrationl.Instance.cTextBox13.TextStr = resultCx.ToString();
             UI_Calibrationl.Instance.cTextBox17.TextStr = resultCy.ToString();
@@ -116,15 +116,13 @@ namespace ZenviNo
         {
             try
             {
-                object ob = new object();
                 h_image = null;
                 Cthread thread = GetJoeName();
                 if (UI_Calibrationl.Instance == null) return;
                 DataType inputType = UI_Calibrationl.Instance.linkControls1.DataType;
                 // The input image is fetched from the output named by Linkstring in the tool's
                 // job, using the data type chosen in the link control.
-                ob = thread.GeOutPutParamByName(Linkstring, inputType);
-                h_image = (HImage)ob;
+                h_image = (HImage)thread.GeOutPutParamByName(Linkstring, inputType);
                 if (UI_Calibrationl.Instance.Visible)
                 {
                     // The image is shown only when this tool's job is the one selected in the job
@@ -247,9 +245,9 @@ namespace ZenviNo
                 resultImageH = (double)camPar[7];
                 resultImageW = (double)camPar[8];
 
-                UI_Calibrationl.Instance.cTextBox15.TextStr = Math.Round((double)resultPixelW * 1000000, 4).ToString();
-                UI_Calibrationl.Instance.cTextBox19.TextStr = Math.Round((double)resultPixelH * 1000000, 5).ToString();
-                UI_Calibrationl.Instance.cTextBox14.TextStr = Math.Round((double)resultF * 1000, 5).ToString();
+                UI_Calibrationl.Instance.cTextBox15.TextStr = Math.Round(resultPixelW * 1000000, 4).ToString();
+                UI_Calibrationl.Instance.cTextBox19.TextStr = Math.Round(resultPixelH * 1000000, 5).ToString();
+                UI_Calibrationl.Instance.cTextBox14.TextStr = Math.Round(resultF * 1000, 5).ToString();
                 UI_Calibrationl.Instance.cTextBox18.TextStr = resultKappa.ToString();
                 UI_Calibrationl.Instance.cTextBox13.TextStr = resultCx.ToString();
                 UI_Calibrationl.Instance.cTextBox17.TextStr = resultCy.ToString();
@@ -301,7 +299,6 @@ namespace ZenviNo
                 if (path.ShowDialog() == DialogResult.OK)
                 {
                     if (UI_Calibrationl.Instance.Visible) UI_Calibrationl.Instance.progressDialog2.Show();
-                    var FolderPath = path.SelectedPath;
                     if (D_images == null)
                         D_images = new Dictionary<string, HObject>();
                     else
@@ -415,8 +412,8 @@ namespace ZenviNo
                 }
                 // The image read back from HALCON must match the calibrated camPar image size,
                 // otherwise the map does not fit. The test compares the height with resultImageH
-                // and the width with resultImageW, which follows the same index order as lines
-                // 257-258.
+                // and the width with resultImageW, which follows the same index order as
+                // Calibrationtool.
                 if ((double)height != resultImageH || (double)width != resultImageW)
                 {
                     UI_Out.M_instance.Output("图像大小不一致，无法标定映射", Color.Red);
