@@ -174,9 +174,9 @@ namespace ZenviNo
                 HOperatorSet.SetCalibDataCamParam(calibDataID, 0, new HTuple(), cameraParam);
                 HOperatorSet.SetCalibDataCalibObject(calibDataID, 0,
                     Application.StartupPath + "\\" + "caltab.descr");
-                foreach (var pice in D_images)
+                foreach (var piece in D_images)
                 {
-                    UI_Calibrationl.Instance.hWindow_Final1.HobjectToHimage(pice.Value);
+                    UI_Calibrationl.Instance.hWindow_Final1.HobjectToHimage(piece.Value);
                     try
                     {
                         // Each FindCalibObject call uses the gap tolerance and alpha smoothing
@@ -188,23 +188,23 @@ namespace ZenviNo
                         // The calib object index is the dictionary key minus one, so key "1" is
                         // index 0. The keys are assigned 1..n in load order, and the same index
                         // picks the grid row and the observation read back below.
-                        HOperatorSet.FindCalibObject(pice.Value, calibDataID, 0, 0, Convert.ToInt16(pice.Key) - 1, hv_TmpCtrl_FindCalObjParNames, hv_TmpCtrl_FindCalObjParValues);
-                        UI_Calibrationl.Instance.dataGridView1.Rows[Convert.ToInt16(pice.Key) - 1].Cells[2].Value = "  √";
-                        if (poseIndex < 0) poseIndex = Convert.ToInt16(pice.Key) - 1;
+                        HOperatorSet.FindCalibObject(piece.Value, calibDataID, 0, 0, Convert.ToInt16(piece.Key) - 1, hv_TmpCtrl_FindCalObjParNames, hv_TmpCtrl_FindCalObjParValues);
+                        UI_Calibrationl.Instance.dataGridView1.Rows[Convert.ToInt16(piece.Key) - 1].Cells[2].Value = "  √";
+                        if (poseIndex < 0) poseIndex = Convert.ToInt16(piece.Key) - 1;
                         HTuple Rows, Columns, Index0, Index1;
                         HOperatorSet.GetCalibDataObservPoints(calibDataID, 0, 0,
-                            Convert.ToInt16(pice.Key) - 1, out Rows, out Columns, out Index0, out Index1);
-                        HObject contoursc;
-                        HOperatorSet.GetCalibDataObservContours(out contoursc, calibDataID, "caltab", 0, 0, Convert.ToInt16(pice.Key) - 1);
+                            Convert.ToInt16(piece.Key) - 1, out Rows, out Columns, out Index0, out Index1);
+                        HObject contours;
+                        HOperatorSet.GetCalibDataObservContours(out contours, calibDataID, "caltab", 0, 0, Convert.ToInt16(piece.Key) - 1);
                         HObject ho_Cross;
                         HOperatorSet.GenCrossContourXld(out ho_Cross, Rows, Columns, 6, 0.785398);
-                        UI_Calibrationl.Instance.hWindow_Final1.DispObj(contoursc, "green");
+                        UI_Calibrationl.Instance.hWindow_Final1.DispObj(contours, "green");
                         UI_Calibrationl.Instance.hWindow_Final1.DispObj(ho_Cross, "yellow");
                         System.Threading.Thread.Sleep(100);
                     }
                     catch
                     {
-                        UI_Calibrationl.Instance.dataGridView1.Rows[Convert.ToInt16(pice.Key) - 1].Cells[2].Value = "  X";
+                        UI_Calibrationl.Instance.dataGridView1.Rows[Convert.ToInt16(piece.Key) - 1].Cells[2].Value = "  X";
                         continue;
                     }
 
@@ -293,10 +293,10 @@ namespace ZenviNo
         {
             try
             {
-                VistaFolderBrowserDialog path = new VistaFolderBrowserDialog();
-                path.SelectedPath = Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory);
-                path.Description = "请选择图像文件夹路径";
-                if (path.ShowDialog() == DialogResult.OK)
+                VistaFolderBrowserDialog dialog = new VistaFolderBrowserDialog();
+                dialog.SelectedPath = Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory);
+                dialog.Description = "请选择图像文件夹路径";
+                if (dialog.ShowDialog() == DialogResult.OK)
                 {
                     if (UI_Calibrationl.Instance.Visible) UI_Calibrationl.Instance.progressDialog2.Show();
                     if (D_images == null)
@@ -306,12 +306,12 @@ namespace ZenviNo
                     UI_Calibrationl.Instance.dataGridView1.Rows.Clear();
 
                     List<string> filepaths = new List<string>();
-                    string[] files = Directory.GetFiles(path.SelectedPath);
+                    string[] files = Directory.GetFiles(dialog.SelectedPath);
                     for (int i = 0; i < files.Length; i++)
                     {
-                        FileInfo f = new FileInfo(files[i]);
-                        if (f.Extension == ".jpg" || f.Extension == ".bmp" || f.Extension == ".png"
-                            || f.Extension == ".tif" || f.Extension == ".JPG" || f.Extension == ".BMP" || f.Extension == ".PNG" || f.Extension == ".TIF")
+                        FileInfo file = new FileInfo(files[i]);
+                        if (file.Extension == ".jpg" || file.Extension == ".bmp" || file.Extension == ".png"
+                            || file.Extension == ".tif" || file.Extension == ".JPG" || file.Extension == ".BMP" || file.Extension == ".PNG" || file.Extension == ".TIF")
                         {
 
                             filepaths.Add(files[i]);
@@ -321,7 +321,7 @@ namespace ZenviNo
                             // files come first, the numbers can skip and differ from the D_images
                             // keys.
                             UI_Calibrationl.Instance.dataGridView1.Rows[index].Cells[0].Value = i + 1;
-                            UI_Calibrationl.Instance.dataGridView1.Rows[index].Cells[1].Value = f.Name;
+                            UI_Calibrationl.Instance.dataGridView1.Rows[index].Cells[1].Value = file.Name;
                         }
 
                     }
@@ -334,10 +334,10 @@ namespace ZenviNo
                             try
                             {
                                 image.ReadImage(filepaths[i]);
-                                HTuple type = image.CountChannels();
+                                HTuple channels = image.CountChannels();
                                 // Three-channel images are converted to gray for plate detection.
                                 // Any other channel count is kept as it is.
-                                if ((int)type == 3) image = image.Rgb1ToGray();
+                                if ((int)channels == 3) image = image.Rgb1ToGray();
 
                             }
                             catch
@@ -434,11 +434,11 @@ namespace ZenviNo
                         HOperatorSet.ChangeRadialDistortionCamPar("adaptive", camPar, 0, out camparout);
                         HOperatorSet.GenRadialDistortionMap(out map, camPar, camparout, "bilinear");
                     }
-                    HObject coorectImage;
-                    HOperatorSet.MapImage(h_image, map, out coorectImage);
-                    outputHImageEX = HImageEX.Instance(coorectImage);
+                    HObject correctedImage;
+                    HOperatorSet.MapImage(h_image, map, out correctedImage);
+                    outputHImageEX = HImageEX.Instance(correctedImage);
 
-                    HTuple type; HOperatorSet.GetImageType(coorectImage, out type);
+                    HTuple type; HOperatorSet.GetImageType(correctedImage, out type);
                     // Any non-byte pixel type is flagged as Int16 for downstream tools.
                     if ((string)type != "byte")
                     {
